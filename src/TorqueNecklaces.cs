@@ -81,6 +81,7 @@ namespace TorqueNecklaces
             // Marking the prefab as jewelry lets Jewelcrafting handle it as jewelry and not as a
             // plain item.
             API.MarkJewelry(TorcGoldBronzeBoarNecklace.Prefab);
+            NecklacesArr(TorcGoldBronzeBoarNecklace.Prefab);
 
             var TorcSilverBronzeBoarNecklace = new ItemManager.Item("tq_torq_necklaces_bundle", "TorcSilverBoar");
             TorcSilverBronzeBoarNecklace.Crafting.Add("forge", 1);
@@ -90,6 +91,7 @@ namespace TorqueNecklaces
             TorcSilverBronzeBoarNecklace.RequiredUpgradeItems.Add("Coins", 50);
             TorcSilverBronzeBoarNecklace.CraftAmount = 1;
             API.MarkJewelry(TorcSilverBronzeBoarNecklace.Prefab);
+            NecklacesArr(TorcSilverBronzeBoarNecklace.Prefab);
 
             var TorcBronzeBronzeBoarNecklace = new ItemManager.Item("tq_torq_necklaces_bundle", "TorcBronzeBoar");
             TorcBronzeBronzeBoarNecklace.Crafting.Add("forge", 1);
@@ -99,6 +101,7 @@ namespace TorqueNecklaces
             TorcBronzeBronzeBoarNecklace.RequiredUpgradeItems.Add("Coins", 50);
             TorcBronzeBronzeBoarNecklace.CraftAmount = 1;
             API.MarkJewelry(TorcBronzeBronzeBoarNecklace.Prefab);
+            NecklacesArr(TorcBronzeBronzeBoarNecklace.Prefab);
 
             var TorcGoldBronzeDeerNecklace = new ItemManager.Item("tq_torq_necklaces_bundle", "TorcGoldDeer");
             TorcGoldBronzeDeerNecklace.Crafting.Add("forge", 1);
@@ -108,6 +111,7 @@ namespace TorqueNecklaces
             TorcGoldBronzeDeerNecklace.RequiredUpgradeItems.Add("Coins", 500);
             TorcGoldBronzeDeerNecklace.CraftAmount = 1;
             API.MarkJewelry(TorcGoldBronzeDeerNecklace.Prefab);
+            NecklacesArr(TorcGoldBronzeDeerNecklace.Prefab);
 
             var TorcSilverBronzeDeerNecklace = new ItemManager.Item("tq_torq_necklaces_bundle", "TorcSilverDeer");
             TorcSilverBronzeDeerNecklace.Crafting.Add("forge", 1);
@@ -117,6 +121,7 @@ namespace TorqueNecklaces
             TorcSilverBronzeDeerNecklace.RequiredUpgradeItems.Add("Coins", 50);
             TorcSilverBronzeDeerNecklace.CraftAmount = 1;
             API.MarkJewelry(TorcSilverBronzeDeerNecklace.Prefab);
+            NecklacesArr(TorcSilverBronzeDeerNecklace.Prefab);
 
             var TorcBronzeBronzeDeerNecklace = new ItemManager.Item("tq_torq_necklaces_bundle", "TorcBronzeDeer");
             TorcBronzeBronzeDeerNecklace.Crafting.Add("forge", 1);
@@ -126,6 +131,7 @@ namespace TorqueNecklaces
             TorcBronzeBronzeDeerNecklace.RequiredUpgradeItems.Add("Coins", 50);
             TorcBronzeBronzeDeerNecklace.CraftAmount = 1;
             API.MarkJewelry(TorcBronzeBronzeDeerNecklace.Prefab);
+            NecklacesArr(TorcBronzeBronzeDeerNecklace.Prefab);
 
             var TorcGoldBronzeShadowNecklace = new ItemManager.Item("tq_torq_necklaces_bundle", "TorcGoldShadow");
             TorcGoldBronzeShadowNecklace.Crafting.Add("forge", 1);
@@ -135,6 +141,7 @@ namespace TorqueNecklaces
             TorcGoldBronzeShadowNecklace.RequiredUpgradeItems.Add("Coins", 500);
             TorcGoldBronzeShadowNecklace.CraftAmount = 1;
             API.MarkJewelry(TorcGoldBronzeShadowNecklace.Prefab);
+            NecklacesArr(TorcGoldBronzeShadowNecklace.Prefab);
 
             var TorcSilverBronzeShadowNecklace = new ItemManager.Item("tq_torq_necklaces_bundle", "TorcSilverShadow");
             TorcSilverBronzeShadowNecklace.Crafting.Add("forge", 1);
@@ -144,6 +151,7 @@ namespace TorqueNecklaces
             TorcSilverBronzeShadowNecklace.RequiredUpgradeItems.Add("Coins", 50);
             TorcSilverBronzeShadowNecklace.CraftAmount = 1;
             API.MarkJewelry(TorcSilverBronzeShadowNecklace.Prefab);
+            NecklacesArr(TorcSilverBronzeShadowNecklace.Prefab);
 
             var TorcBronzeBronzeShadowNecklace = new ItemManager.Item("tq_torq_necklaces_bundle", "TorcBronzeShadow");
             TorcBronzeBronzeShadowNecklace.Crafting.Add("forge", 1);
@@ -153,6 +161,7 @@ namespace TorqueNecklaces
             TorcBronzeBronzeShadowNecklace.RequiredUpgradeItems.Add("Coins", 50);
             TorcBronzeBronzeShadowNecklace.CraftAmount = 1;
             API.MarkJewelry(TorcBronzeBronzeShadowNecklace.Prefab);
+            NecklacesArr(TorcBronzeBronzeShadowNecklace.Prefab);
 
             var TorcGoldBronzeTrollNecklace = new ItemManager.Item("tq_torq_necklaces_bundle", "TorcGoldTroll");
             TorcGoldBronzeTrollNecklace.Crafting.Add("forge", 1);
@@ -162,6 +171,7 @@ namespace TorqueNecklaces
             TorcGoldBronzeTrollNecklace.RequiredUpgradeItems.Add("Coins", 500);
             TorcGoldBronzeTrollNecklace.CraftAmount = 1;
             API.MarkJewelry(TorcGoldBronzeTrollNecklace.Prefab);
+            NecklacesArr(TorcGoldBronzeTrollNecklace.Prefab);
 
             var TorcSilverBronzeTrollNecklace = new ItemManager.Item("tq_torq_necklaces_bundle", "TorcSilverTroll");
             TorcSilverBronzeTrollNecklace.Crafting.Add("forge", 1);
@@ -171,6 +181,7 @@ namespace TorqueNecklaces
             TorcSilverBronzeTrollNecklace.RequiredUpgradeItems.Add("Coins", 50);
             TorcSilverBronzeTrollNecklace.CraftAmount = 1;
             API.MarkJewelry(TorcSilverBronzeTrollNecklace.Prefab);
+            NecklacesArr(TorcSilverBronzeTrollNecklace.Prefab);
 
             var TorcBronzeBronzeTrollNecklace = new ItemManager.Item("tq_torq_necklaces_bundle", "TorcBronzeTroll");
             TorcBronzeBronzeTrollNecklace.Crafting.Add("forge", 1);
@@ -180,6 +191,7 @@ namespace TorqueNecklaces
             TorcBronzeBronzeTrollNecklace.RequiredUpgradeItems.Add("Coins", 50);
             TorcBronzeBronzeTrollNecklace.CraftAmount = 1;
             API.MarkJewelry(TorcBronzeBronzeTrollNecklace.Prefab);
+            NecklacesArr(TorcBronzeBronzeTrollNecklace.Prefab);
 
             // The variable names in this block do not match the prefab names. The prefab name
             // decides which item is registered and what it costs.
@@ -191,6 +203,7 @@ namespace TorqueNecklaces
             TorcGoldBronzeWolfNecklace.RequiredUpgradeItems.Add("Coins", 50);
             TorcGoldBronzeWolfNecklace.CraftAmount = 1;
             API.MarkJewelry(TorcGoldBronzeWolfNecklace.Prefab);
+            NecklacesArr(TorcGoldBronzeWolfNecklace.Prefab);
 
             var TorcSilverBronzeWolfNecklace = new ItemManager.Item("tq_torq_necklaces_bundle", "TorcGoldWolf");
             TorcSilverBronzeWolfNecklace.Crafting.Add("forge", 1);
@@ -200,6 +213,7 @@ namespace TorqueNecklaces
             TorcSilverBronzeWolfNecklace.RequiredUpgradeItems.Add("Coins", 500);
             TorcSilverBronzeWolfNecklace.CraftAmount = 1;
             API.MarkJewelry(TorcSilverBronzeWolfNecklace.Prefab);
+            NecklacesArr(TorcSilverBronzeWolfNecklace.Prefab);
 
             var TorcBronzeBronzeWolfNecklace = new ItemManager.Item("tq_torq_necklaces_bundle", "TorcSilverWolf");
             TorcBronzeBronzeWolfNecklace.Crafting.Add("forge", 1);
@@ -209,6 +223,7 @@ namespace TorqueNecklaces
             TorcBronzeBronzeWolfNecklace.RequiredUpgradeItems.Add("Coins", 50);
             TorcBronzeBronzeWolfNecklace.CraftAmount = 1;
             API.MarkJewelry(TorcBronzeBronzeWolfNecklace.Prefab);
+            NecklacesArr(TorcBronzeBronzeWolfNecklace.Prefab);
 
             var TorcGoldBronzeBasicNecklace = new ItemManager.Item("tq_torq_necklaces_bundle", "TorcBronzeBasic");
             TorcGoldBronzeBasicNecklace.Crafting.Add("forge", 1);
@@ -218,6 +233,7 @@ namespace TorqueNecklaces
             TorcGoldBronzeBasicNecklace.RequiredUpgradeItems.Add("Coins", 50);
             TorcGoldBronzeBasicNecklace.CraftAmount = 1;
             API.MarkJewelry(TorcGoldBronzeBasicNecklace.Prefab);
+            NecklacesArr(TorcGoldBronzeBasicNecklace.Prefab);
 
             var TorcSilverBronzeBasicNecklace = new ItemManager.Item("tq_torq_necklaces_bundle", "TorcGoldBasic");
             TorcSilverBronzeBasicNecklace.Crafting.Add("forge", 1);
@@ -227,6 +243,7 @@ namespace TorqueNecklaces
             TorcSilverBronzeBasicNecklace.RequiredUpgradeItems.Add("Coins", 500);
             TorcSilverBronzeBasicNecklace.CraftAmount = 1;
             API.MarkJewelry(TorcSilverBronzeBasicNecklace.Prefab);
+            NecklacesArr(TorcSilverBronzeBasicNecklace.Prefab);
 
             var TorcBronzeBronzeBasicNecklace = new ItemManager.Item("tq_torq_necklaces_bundle", "TorcSilverBasic");
             TorcBronzeBronzeBasicNecklace.Crafting.Add("forge", 1);
@@ -236,14 +253,18 @@ namespace TorqueNecklaces
             TorcBronzeBronzeBasicNecklace.RequiredUpgradeItems.Add("Coins", 50);
             TorcBronzeBronzeBasicNecklace.CraftAmount = 1;
             API.MarkJewelry(TorcBronzeBronzeBasicNecklace.Prefab);
+            NecklacesArr(TorcBronzeBronzeBasicNecklace.Prefab);
 
             // These three items are registered from the bundle with no crafting station or
             // required items added.
             var TorcGoldBronzeTraderNecklace = new ItemManager.Item("tq_torq_necklaces_bundle", "TorcBronzeTrader");
+            NecklacesArr(TorcGoldBronzeTraderNecklace.Prefab);
 
             var TorcSilverBronzeTraderNecklace = new ItemManager.Item("tq_torq_necklaces_bundle", "TorcSilverTrader");
+            NecklacesArr(TorcSilverBronzeTraderNecklace.Prefab);
 
             var TorcBronzeBronzeTraderNecklace = new ItemManager.Item("tq_torq_necklaces_bundle", "TorcGoldTrader");
+            NecklacesArr(TorcBronzeBronzeTraderNecklace.Prefab);
 
             // Declare necklace clan skills
             var BronzeBoarSkill = new SkillManager.Skill("Shadow Clan", "teq_shadow_clan_icon.png");
