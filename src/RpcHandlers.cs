@@ -14,7 +14,7 @@ public static class RpcHandlers
 
     public static void RPC_TorqueNecklaces_Version(ZRpc rpc, ZPackage pkg)
     {
-        string myVersion = "2.3.0";
+        string myVersion = TorqueNecklacesPlugin.ModVersion;
         string otherVersion = pkg.ReadString();
         TorqueNecklacesPlugin.TorqueNecklacesLogger.LogInfo(
                 $"Version check, local: {myVersion},  remote: {otherVersion}");

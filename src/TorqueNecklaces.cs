@@ -25,7 +25,7 @@ namespace TorqueNecklaces
     /// Jewelcrafting must be loaded before this plugin starts.
     /// </summary>
     [BepInDependency("org.bepinex.plugins.jewelcrafting", BepInDependency.DependencyFlags.HardDependency)]
-    [BepInPlugin("Telralix.TorqueNecklaces", "TorqueNecklaces", "2.3.0")]
+    [BepInPlugin(ModGUID, ModName, ModVersion)]
     public class TorqueNecklacesPlugin : BaseUnityPlugin
     {
         internal const string ModName = "TorqueNecklaces";
@@ -36,7 +36,7 @@ namespace TorqueNecklaces
 
         private const string ModGUID = "Telralix.TorqueNecklaces";
 
-        private readonly Harmony _harmony = new Harmony("Telralix.TorqueNecklaces");
+        private readonly Harmony _harmony = new Harmony(ModGUID);
 
         private static string ConfigFileName = "Telralix.TorqueNecklaces.cfg";
 
@@ -573,9 +573,7 @@ namespace TorqueNecklaces
             peer.m_rpc.Register<ZPackage>("TorqueNecklaces_VersionCheck", new Action<ZRpc, ZPackage>(RpcHandlers.RPC_TorqueNecklaces_Version));
             TorqueNecklacesPlugin.TorqueNecklacesLogger.LogInfo("Invoking version check");
             ZPackage zpackage = new ZPackage();
-            // This literal must equal the version compared in RpcHandlers and ModVersion, or every
-            // peer is rejected.
-            zpackage.Write("2.3.0");
+            zpackage.Write(TorqueNecklacesPlugin.ModVersion);
             peer.m_rpc.Invoke("TorqueNecklaces_VersionCheck", new object[]
             {
                 zpackage
