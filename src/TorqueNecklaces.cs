@@ -570,14 +570,11 @@ namespace TorqueNecklaces
         private static void Prefix(ZNetPeer peer, ref ZNet __instance)
         {
             TorqueNecklacesPlugin.TorqueNecklacesLogger.LogDebug("Registering version RPC handler");
-            peer.m_rpc.Register<ZPackage>("TorqueNecklaces_VersionCheck", new Action<ZRpc, ZPackage>(RpcHandlers.RPC_TorqueNecklaces_Version));
+            peer.m_rpc.Register<ZPackage>("TorqueNecklaces_VersionCheck", RpcHandlers.RPC_TorqueNecklaces_Version);
             TorqueNecklacesPlugin.TorqueNecklacesLogger.LogInfo("Invoking version check");
             ZPackage zpackage = new ZPackage();
             zpackage.Write(TorqueNecklacesPlugin.ModVersion);
-            peer.m_rpc.Invoke("TorqueNecklaces_VersionCheck", new object[]
-            {
-                zpackage
-            });
+            peer.m_rpc.Invoke("TorqueNecklaces_VersionCheck", zpackage);
         }
     }
 
@@ -603,7 +600,7 @@ namespace TorqueNecklaces
             // asks server for configs
             ZPackage package = new ZPackage();
             // An empty package is sent to the server peer through the routed RPC named here.
-            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.instance.GetServerPeerID(), "TorqueNecklacesRequestAdminSync", new object[] { package });
+            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.instance.GetServerPeerID(), "TorqueNecklacesRequestAdminSync", package);
         }
     }
 
