@@ -193,78 +193,76 @@ namespace TorqueNecklaces
             API.MarkJewelry(TorcBronzeBronzeTrollNecklace.Prefab);
             NecklacesArr(TorcBronzeBronzeTrollNecklace.Prefab);
 
-            // The variable names in this block do not match the prefab names. The prefab name
-            // decides which item is registered and what it costs.
-            var TorcGoldBronzeWolfNecklace = new ItemManager.Item("tq_torq_necklaces_bundle", "TorcBronzeWolf");
-            TorcGoldBronzeWolfNecklace.Crafting.Add("forge", 1);
-            TorcGoldBronzeWolfNecklace.RequiredItems.Add("Bronze", 10);
-            TorcGoldBronzeWolfNecklace.RequiredItems.Add("Coins", 50);
-            TorcGoldBronzeWolfNecklace.RequiredUpgradeItems.Add("Bronze", 5);
-            TorcGoldBronzeWolfNecklace.RequiredUpgradeItems.Add("Coins", 50);
-            TorcGoldBronzeWolfNecklace.CraftAmount = 1;
-            API.MarkJewelry(TorcGoldBronzeWolfNecklace.Prefab);
-            NecklacesArr(TorcGoldBronzeWolfNecklace.Prefab);
-
-            var TorcSilverBronzeWolfNecklace = new ItemManager.Item("tq_torq_necklaces_bundle", "TorcGoldWolf");
-            TorcSilverBronzeWolfNecklace.Crafting.Add("forge", 1);
-            TorcSilverBronzeWolfNecklace.RequiredItems.Add("Silver", 10);
-            TorcSilverBronzeWolfNecklace.RequiredItems.Add("Coins", 1000);
-            TorcSilverBronzeWolfNecklace.RequiredUpgradeItems.Add("Silver", 5);
-            TorcSilverBronzeWolfNecklace.RequiredUpgradeItems.Add("Coins", 500);
-            TorcSilverBronzeWolfNecklace.CraftAmount = 1;
-            API.MarkJewelry(TorcSilverBronzeWolfNecklace.Prefab);
-            NecklacesArr(TorcSilverBronzeWolfNecklace.Prefab);
-
-            var TorcBronzeBronzeWolfNecklace = new ItemManager.Item("tq_torq_necklaces_bundle", "TorcSilverWolf");
+            var TorcBronzeBronzeWolfNecklace = new ItemManager.Item("tq_torq_necklaces_bundle", "TorcBronzeWolf");
             TorcBronzeBronzeWolfNecklace.Crafting.Add("forge", 1);
-            TorcBronzeBronzeWolfNecklace.RequiredItems.Add("Silver", 10);
-            TorcBronzeBronzeWolfNecklace.RequiredItems.Add("Coins", 20);
-            TorcBronzeBronzeWolfNecklace.RequiredUpgradeItems.Add("Silver", 5);
+            TorcBronzeBronzeWolfNecklace.RequiredItems.Add("Bronze", 10);
+            TorcBronzeBronzeWolfNecklace.RequiredItems.Add("Coins", 50);
+            TorcBronzeBronzeWolfNecklace.RequiredUpgradeItems.Add("Bronze", 5);
             TorcBronzeBronzeWolfNecklace.RequiredUpgradeItems.Add("Coins", 50);
             TorcBronzeBronzeWolfNecklace.CraftAmount = 1;
             API.MarkJewelry(TorcBronzeBronzeWolfNecklace.Prefab);
             NecklacesArr(TorcBronzeBronzeWolfNecklace.Prefab);
 
-            var TorcGoldBronzeBasicNecklace = new ItemManager.Item("tq_torq_necklaces_bundle", "TorcBronzeBasic");
-            TorcGoldBronzeBasicNecklace.Crafting.Add("forge", 1);
-            TorcGoldBronzeBasicNecklace.RequiredItems.Add("Bronze", 10);
-            TorcGoldBronzeBasicNecklace.RequiredItems.Add("Coins", 50);
-            TorcGoldBronzeBasicNecklace.RequiredUpgradeItems.Add("Bronze", 5);
-            TorcGoldBronzeBasicNecklace.RequiredUpgradeItems.Add("Coins", 50);
-            TorcGoldBronzeBasicNecklace.CraftAmount = 1;
-            API.MarkJewelry(TorcGoldBronzeBasicNecklace.Prefab);
-            NecklacesArr(TorcGoldBronzeBasicNecklace.Prefab);
+            var TorcGoldBronzeWolfNecklace = new ItemManager.Item("tq_torq_necklaces_bundle", "TorcGoldWolf");
+            TorcGoldBronzeWolfNecklace.Crafting.Add("forge", 1);
+            TorcGoldBronzeWolfNecklace.RequiredItems.Add("Silver", 10);
+            TorcGoldBronzeWolfNecklace.RequiredItems.Add("Coins", 1000);
+            TorcGoldBronzeWolfNecklace.RequiredUpgradeItems.Add("Silver", 5);
+            TorcGoldBronzeWolfNecklace.RequiredUpgradeItems.Add("Coins", 500);
+            TorcGoldBronzeWolfNecklace.CraftAmount = 1;
+            API.MarkJewelry(TorcGoldBronzeWolfNecklace.Prefab);
+            NecklacesArr(TorcGoldBronzeWolfNecklace.Prefab);
 
-            var TorcSilverBronzeBasicNecklace = new ItemManager.Item("tq_torq_necklaces_bundle", "TorcGoldBasic");
-            TorcSilverBronzeBasicNecklace.Crafting.Add("forge", 1);
-            TorcSilverBronzeBasicNecklace.RequiredItems.Add("Silver", 10);
-            TorcSilverBronzeBasicNecklace.RequiredItems.Add("Coins", 1000);
-            TorcSilverBronzeBasicNecklace.RequiredUpgradeItems.Add("Silver", 5);
-            TorcSilverBronzeBasicNecklace.RequiredUpgradeItems.Add("Coins", 500);
-            TorcSilverBronzeBasicNecklace.CraftAmount = 1;
-            API.MarkJewelry(TorcSilverBronzeBasicNecklace.Prefab);
-            NecklacesArr(TorcSilverBronzeBasicNecklace.Prefab);
+            var TorcSilverBronzeWolfNecklace = new ItemManager.Item("tq_torq_necklaces_bundle", "TorcSilverWolf");
+            TorcSilverBronzeWolfNecklace.Crafting.Add("forge", 1);
+            TorcSilverBronzeWolfNecklace.RequiredItems.Add("Silver", 10);
+            TorcSilverBronzeWolfNecklace.RequiredItems.Add("Coins", 20);
+            TorcSilverBronzeWolfNecklace.RequiredUpgradeItems.Add("Silver", 5);
+            TorcSilverBronzeWolfNecklace.RequiredUpgradeItems.Add("Coins", 50);
+            TorcSilverBronzeWolfNecklace.CraftAmount = 1;
+            API.MarkJewelry(TorcSilverBronzeWolfNecklace.Prefab);
+            NecklacesArr(TorcSilverBronzeWolfNecklace.Prefab);
 
-            var TorcBronzeBronzeBasicNecklace = new ItemManager.Item("tq_torq_necklaces_bundle", "TorcSilverBasic");
+            var TorcBronzeBronzeBasicNecklace = new ItemManager.Item("tq_torq_necklaces_bundle", "TorcBronzeBasic");
             TorcBronzeBronzeBasicNecklace.Crafting.Add("forge", 1);
-            TorcBronzeBronzeBasicNecklace.RequiredItems.Add("Silver", 10);
-            TorcBronzeBronzeBasicNecklace.RequiredItems.Add("Coins", 20);
-            TorcBronzeBronzeBasicNecklace.RequiredUpgradeItems.Add("Silver", 5);
+            TorcBronzeBronzeBasicNecklace.RequiredItems.Add("Bronze", 10);
+            TorcBronzeBronzeBasicNecklace.RequiredItems.Add("Coins", 50);
+            TorcBronzeBronzeBasicNecklace.RequiredUpgradeItems.Add("Bronze", 5);
             TorcBronzeBronzeBasicNecklace.RequiredUpgradeItems.Add("Coins", 50);
             TorcBronzeBronzeBasicNecklace.CraftAmount = 1;
             API.MarkJewelry(TorcBronzeBronzeBasicNecklace.Prefab);
             NecklacesArr(TorcBronzeBronzeBasicNecklace.Prefab);
 
+            var TorcGoldBronzeBasicNecklace = new ItemManager.Item("tq_torq_necklaces_bundle", "TorcGoldBasic");
+            TorcGoldBronzeBasicNecklace.Crafting.Add("forge", 1);
+            TorcGoldBronzeBasicNecklace.RequiredItems.Add("Silver", 10);
+            TorcGoldBronzeBasicNecklace.RequiredItems.Add("Coins", 1000);
+            TorcGoldBronzeBasicNecklace.RequiredUpgradeItems.Add("Silver", 5);
+            TorcGoldBronzeBasicNecklace.RequiredUpgradeItems.Add("Coins", 500);
+            TorcGoldBronzeBasicNecklace.CraftAmount = 1;
+            API.MarkJewelry(TorcGoldBronzeBasicNecklace.Prefab);
+            NecklacesArr(TorcGoldBronzeBasicNecklace.Prefab);
+
+            var TorcSilverBronzeBasicNecklace = new ItemManager.Item("tq_torq_necklaces_bundle", "TorcSilverBasic");
+            TorcSilverBronzeBasicNecklace.Crafting.Add("forge", 1);
+            TorcSilverBronzeBasicNecklace.RequiredItems.Add("Silver", 10);
+            TorcSilverBronzeBasicNecklace.RequiredItems.Add("Coins", 20);
+            TorcSilverBronzeBasicNecklace.RequiredUpgradeItems.Add("Silver", 5);
+            TorcSilverBronzeBasicNecklace.RequiredUpgradeItems.Add("Coins", 50);
+            TorcSilverBronzeBasicNecklace.CraftAmount = 1;
+            API.MarkJewelry(TorcSilverBronzeBasicNecklace.Prefab);
+            NecklacesArr(TorcSilverBronzeBasicNecklace.Prefab);
+
             // These three items are registered from the bundle with no crafting station or
             // required items added.
-            var TorcGoldBronzeTraderNecklace = new ItemManager.Item("tq_torq_necklaces_bundle", "TorcBronzeTrader");
-            NecklacesArr(TorcGoldBronzeTraderNecklace.Prefab);
+            var TorcBronzeBronzeTraderNecklace = new ItemManager.Item("tq_torq_necklaces_bundle", "TorcBronzeTrader");
+            NecklacesArr(TorcBronzeBronzeTraderNecklace.Prefab);
 
             var TorcSilverBronzeTraderNecklace = new ItemManager.Item("tq_torq_necklaces_bundle", "TorcSilverTrader");
             NecklacesArr(TorcSilverBronzeTraderNecklace.Prefab);
 
-            var TorcBronzeBronzeTraderNecklace = new ItemManager.Item("tq_torq_necklaces_bundle", "TorcGoldTrader");
-            NecklacesArr(TorcBronzeBronzeTraderNecklace.Prefab);
+            var TorcGoldBronzeTraderNecklace = new ItemManager.Item("tq_torq_necklaces_bundle", "TorcGoldTrader");
+            NecklacesArr(TorcGoldBronzeTraderNecklace.Prefab);
 
             // Declare necklace clan skills
             var BronzeBoarSkill = new SkillManager.Skill("Shadow Clan", "teq_shadow_clan_icon.png");
