@@ -265,18 +265,18 @@ namespace TorqueNecklaces
             NecklacesArr(TorcGoldBronzeTraderNecklace.Prefab);
 
             // Declare necklace clan skills
-            var BronzeBoarSkill = new SkillManager.Skill("Shadow Clan", "teq_shadow_clan_icon.png");
-            BronzeBoarSkill.Description.English("Shadow Clan Skill.");
-            BronzeBoarSkill.Name.French("Clan de l'Ombre.");
-            BronzeBoarSkill.Description.French("Votre ascension dans le clan de l'Ombre.");
+            var BronzeShadowSkill = new SkillManager.Skill("Shadow Clan", "teq_shadow_clan_icon.png");
+            BronzeShadowSkill.Description.English("Shadow Clan Skill.");
+            BronzeShadowSkill.Name.French("Clan de l'Ombre.");
+            BronzeShadowSkill.Description.French("Votre ascension dans le clan de l'Ombre.");
             // When configurable, the skill gets its own config entries from the skill manager.
-            BronzeBoarSkill.Configurable = true;
+            BronzeShadowSkill.Configurable = true;
 
-            var BronzeSilverSkill = new SkillManager.Skill("Boar Clan", "teq_boar_clan_icon.png");
-            BronzeSilverSkill.Description.English("Boar Clan Skill.");
-            BronzeSilverSkill.Name.French("Clan du Sanglier.");
-            BronzeSilverSkill.Description.French("Votre ascension dans le clan du Sanglier.");
-            BronzeSilverSkill.Configurable = true;
+            var BronzeBoarSkill = new SkillManager.Skill("Boar Clan", "teq_boar_clan_icon.png");
+            BronzeBoarSkill.Description.English("Boar Clan Skill.");
+            BronzeBoarSkill.Name.French("Clan du Sanglier.");
+            BronzeBoarSkill.Description.French("Votre ascension dans le clan du Sanglier.");
+            BronzeBoarSkill.Configurable = true;
 
             var BronzeDeerSkill = new SkillManager.Skill("Deer Clan", "teq_deer_clan_icon.png");
             BronzeDeerSkill.Description.English("Deer Clan Skill.");
