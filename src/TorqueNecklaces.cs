@@ -81,7 +81,7 @@ namespace TorqueNecklaces
             // Marking the prefab as jewelry lets Jewelcrafting handle it as jewelry and not as a
             // plain item.
             API.MarkJewelry(TorcGoldBronzeBoarNecklace.Prefab);
-            NecklacesArr(TorcGoldBronzeBoarNecklace.Prefab);
+            AddArmorNecklace(TorcGoldBronzeBoarNecklace.Prefab);
 
             var TorcSilverBronzeBoarNecklace = new ItemManager.Item("tq_torq_necklaces_bundle", "TorcSilverBoar");
             TorcSilverBronzeBoarNecklace.Crafting.Add("forge", 1);
@@ -91,7 +91,7 @@ namespace TorqueNecklaces
             TorcSilverBronzeBoarNecklace.RequiredUpgradeItems.Add("Coins", 50);
             TorcSilverBronzeBoarNecklace.CraftAmount = 1;
             API.MarkJewelry(TorcSilverBronzeBoarNecklace.Prefab);
-            NecklacesArr(TorcSilverBronzeBoarNecklace.Prefab);
+            AddArmorNecklace(TorcSilverBronzeBoarNecklace.Prefab);
 
             var TorcBronzeBronzeBoarNecklace = new ItemManager.Item("tq_torq_necklaces_bundle", "TorcBronzeBoar");
             TorcBronzeBronzeBoarNecklace.Crafting.Add("forge", 1);
@@ -101,7 +101,7 @@ namespace TorqueNecklaces
             TorcBronzeBronzeBoarNecklace.RequiredUpgradeItems.Add("Coins", 50);
             TorcBronzeBronzeBoarNecklace.CraftAmount = 1;
             API.MarkJewelry(TorcBronzeBronzeBoarNecklace.Prefab);
-            NecklacesArr(TorcBronzeBronzeBoarNecklace.Prefab);
+            AddArmorNecklace(TorcBronzeBronzeBoarNecklace.Prefab);
 
             var TorcGoldBronzeDeerNecklace = new ItemManager.Item("tq_torq_necklaces_bundle", "TorcGoldDeer");
             TorcGoldBronzeDeerNecklace.Crafting.Add("forge", 1);
@@ -111,7 +111,7 @@ namespace TorqueNecklaces
             TorcGoldBronzeDeerNecklace.RequiredUpgradeItems.Add("Coins", 500);
             TorcGoldBronzeDeerNecklace.CraftAmount = 1;
             API.MarkJewelry(TorcGoldBronzeDeerNecklace.Prefab);
-            NecklacesArr(TorcGoldBronzeDeerNecklace.Prefab);
+            AddArmorNecklace(TorcGoldBronzeDeerNecklace.Prefab);
 
             var TorcSilverBronzeDeerNecklace = new ItemManager.Item("tq_torq_necklaces_bundle", "TorcSilverDeer");
             TorcSilverBronzeDeerNecklace.Crafting.Add("forge", 1);
@@ -121,7 +121,7 @@ namespace TorqueNecklaces
             TorcSilverBronzeDeerNecklace.RequiredUpgradeItems.Add("Coins", 50);
             TorcSilverBronzeDeerNecklace.CraftAmount = 1;
             API.MarkJewelry(TorcSilverBronzeDeerNecklace.Prefab);
-            NecklacesArr(TorcSilverBronzeDeerNecklace.Prefab);
+            AddArmorNecklace(TorcSilverBronzeDeerNecklace.Prefab);
 
             var TorcBronzeBronzeDeerNecklace = new ItemManager.Item("tq_torq_necklaces_bundle", "TorcBronzeDeer");
             TorcBronzeBronzeDeerNecklace.Crafting.Add("forge", 1);
@@ -131,7 +131,7 @@ namespace TorqueNecklaces
             TorcBronzeBronzeDeerNecklace.RequiredUpgradeItems.Add("Coins", 50);
             TorcBronzeBronzeDeerNecklace.CraftAmount = 1;
             API.MarkJewelry(TorcBronzeBronzeDeerNecklace.Prefab);
-            NecklacesArr(TorcBronzeBronzeDeerNecklace.Prefab);
+            AddArmorNecklace(TorcBronzeBronzeDeerNecklace.Prefab);
 
             var TorcGoldBronzeShadowNecklace = new ItemManager.Item("tq_torq_necklaces_bundle", "TorcGoldShadow");
             TorcGoldBronzeShadowNecklace.Crafting.Add("forge", 1);
@@ -141,7 +141,7 @@ namespace TorqueNecklaces
             TorcGoldBronzeShadowNecklace.RequiredUpgradeItems.Add("Coins", 500);
             TorcGoldBronzeShadowNecklace.CraftAmount = 1;
             API.MarkJewelry(TorcGoldBronzeShadowNecklace.Prefab);
-            NecklacesArr(TorcGoldBronzeShadowNecklace.Prefab);
+            AddArmorNecklace(TorcGoldBronzeShadowNecklace.Prefab);
 
             var TorcSilverBronzeShadowNecklace = new ItemManager.Item("tq_torq_necklaces_bundle", "TorcSilverShadow");
             TorcSilverBronzeShadowNecklace.Crafting.Add("forge", 1);
@@ -151,7 +151,7 @@ namespace TorqueNecklaces
             TorcSilverBronzeShadowNecklace.RequiredUpgradeItems.Add("Coins", 50);
             TorcSilverBronzeShadowNecklace.CraftAmount = 1;
             API.MarkJewelry(TorcSilverBronzeShadowNecklace.Prefab);
-            NecklacesArr(TorcSilverBronzeShadowNecklace.Prefab);
+            AddArmorNecklace(TorcSilverBronzeShadowNecklace.Prefab);
 
             var TorcBronzeBronzeShadowNecklace = new ItemManager.Item("tq_torq_necklaces_bundle", "TorcBronzeShadow");
             TorcBronzeBronzeShadowNecklace.Crafting.Add("forge", 1);
@@ -161,7 +161,7 @@ namespace TorqueNecklaces
             TorcBronzeBronzeShadowNecklace.RequiredUpgradeItems.Add("Coins", 50);
             TorcBronzeBronzeShadowNecklace.CraftAmount = 1;
             API.MarkJewelry(TorcBronzeBronzeShadowNecklace.Prefab);
-            NecklacesArr(TorcBronzeBronzeShadowNecklace.Prefab);
+            AddArmorNecklace(TorcBronzeBronzeShadowNecklace.Prefab);
 
             var TorcGoldBronzeTrollNecklace = new ItemManager.Item("tq_torq_necklaces_bundle", "TorcGoldTroll");
             TorcGoldBronzeTrollNecklace.Crafting.Add("forge", 1);
@@ -171,7 +171,7 @@ namespace TorqueNecklaces
             TorcGoldBronzeTrollNecklace.RequiredUpgradeItems.Add("Coins", 500);
             TorcGoldBronzeTrollNecklace.CraftAmount = 1;
             API.MarkJewelry(TorcGoldBronzeTrollNecklace.Prefab);
-            NecklacesArr(TorcGoldBronzeTrollNecklace.Prefab);
+            AddArmorNecklace(TorcGoldBronzeTrollNecklace.Prefab);
 
             var TorcSilverBronzeTrollNecklace = new ItemManager.Item("tq_torq_necklaces_bundle", "TorcSilverTroll");
             TorcSilverBronzeTrollNecklace.Crafting.Add("forge", 1);
@@ -181,7 +181,7 @@ namespace TorqueNecklaces
             TorcSilverBronzeTrollNecklace.RequiredUpgradeItems.Add("Coins", 50);
             TorcSilverBronzeTrollNecklace.CraftAmount = 1;
             API.MarkJewelry(TorcSilverBronzeTrollNecklace.Prefab);
-            NecklacesArr(TorcSilverBronzeTrollNecklace.Prefab);
+            AddArmorNecklace(TorcSilverBronzeTrollNecklace.Prefab);
 
             var TorcBronzeBronzeTrollNecklace = new ItemManager.Item("tq_torq_necklaces_bundle", "TorcBronzeTroll");
             TorcBronzeBronzeTrollNecklace.Crafting.Add("forge", 1);
@@ -191,7 +191,7 @@ namespace TorqueNecklaces
             TorcBronzeBronzeTrollNecklace.RequiredUpgradeItems.Add("Coins", 50);
             TorcBronzeBronzeTrollNecklace.CraftAmount = 1;
             API.MarkJewelry(TorcBronzeBronzeTrollNecklace.Prefab);
-            NecklacesArr(TorcBronzeBronzeTrollNecklace.Prefab);
+            AddArmorNecklace(TorcBronzeBronzeTrollNecklace.Prefab);
 
             var TorcBronzeBronzeWolfNecklace = new ItemManager.Item("tq_torq_necklaces_bundle", "TorcBronzeWolf");
             TorcBronzeBronzeWolfNecklace.Crafting.Add("forge", 1);
@@ -201,7 +201,7 @@ namespace TorqueNecklaces
             TorcBronzeBronzeWolfNecklace.RequiredUpgradeItems.Add("Coins", 50);
             TorcBronzeBronzeWolfNecklace.CraftAmount = 1;
             API.MarkJewelry(TorcBronzeBronzeWolfNecklace.Prefab);
-            NecklacesArr(TorcBronzeBronzeWolfNecklace.Prefab);
+            AddArmorNecklace(TorcBronzeBronzeWolfNecklace.Prefab);
 
             var TorcGoldBronzeWolfNecklace = new ItemManager.Item("tq_torq_necklaces_bundle", "TorcGoldWolf");
             TorcGoldBronzeWolfNecklace.Crafting.Add("forge", 1);
@@ -211,7 +211,7 @@ namespace TorqueNecklaces
             TorcGoldBronzeWolfNecklace.RequiredUpgradeItems.Add("Coins", 500);
             TorcGoldBronzeWolfNecklace.CraftAmount = 1;
             API.MarkJewelry(TorcGoldBronzeWolfNecklace.Prefab);
-            NecklacesArr(TorcGoldBronzeWolfNecklace.Prefab);
+            AddArmorNecklace(TorcGoldBronzeWolfNecklace.Prefab);
 
             var TorcSilverBronzeWolfNecklace = new ItemManager.Item("tq_torq_necklaces_bundle", "TorcSilverWolf");
             TorcSilverBronzeWolfNecklace.Crafting.Add("forge", 1);
@@ -221,7 +221,7 @@ namespace TorqueNecklaces
             TorcSilverBronzeWolfNecklace.RequiredUpgradeItems.Add("Coins", 50);
             TorcSilverBronzeWolfNecklace.CraftAmount = 1;
             API.MarkJewelry(TorcSilverBronzeWolfNecklace.Prefab);
-            NecklacesArr(TorcSilverBronzeWolfNecklace.Prefab);
+            AddArmorNecklace(TorcSilverBronzeWolfNecklace.Prefab);
 
             var TorcBronzeBronzeBasicNecklace = new ItemManager.Item("tq_torq_necklaces_bundle", "TorcBronzeBasic");
             TorcBronzeBronzeBasicNecklace.Crafting.Add("forge", 1);
@@ -231,7 +231,7 @@ namespace TorqueNecklaces
             TorcBronzeBronzeBasicNecklace.RequiredUpgradeItems.Add("Coins", 50);
             TorcBronzeBronzeBasicNecklace.CraftAmount = 1;
             API.MarkJewelry(TorcBronzeBronzeBasicNecklace.Prefab);
-            NecklacesArr(TorcBronzeBronzeBasicNecklace.Prefab);
+            AddArmorNecklace(TorcBronzeBronzeBasicNecklace.Prefab);
 
             var TorcGoldBronzeBasicNecklace = new ItemManager.Item("tq_torq_necklaces_bundle", "TorcGoldBasic");
             TorcGoldBronzeBasicNecklace.Crafting.Add("forge", 1);
@@ -241,7 +241,7 @@ namespace TorqueNecklaces
             TorcGoldBronzeBasicNecklace.RequiredUpgradeItems.Add("Coins", 500);
             TorcGoldBronzeBasicNecklace.CraftAmount = 1;
             API.MarkJewelry(TorcGoldBronzeBasicNecklace.Prefab);
-            NecklacesArr(TorcGoldBronzeBasicNecklace.Prefab);
+            AddArmorNecklace(TorcGoldBronzeBasicNecklace.Prefab);
 
             var TorcSilverBronzeBasicNecklace = new ItemManager.Item("tq_torq_necklaces_bundle", "TorcSilverBasic");
             TorcSilverBronzeBasicNecklace.Crafting.Add("forge", 1);
@@ -251,18 +251,18 @@ namespace TorqueNecklaces
             TorcSilverBronzeBasicNecklace.RequiredUpgradeItems.Add("Coins", 50);
             TorcSilverBronzeBasicNecklace.CraftAmount = 1;
             API.MarkJewelry(TorcSilverBronzeBasicNecklace.Prefab);
-            NecklacesArr(TorcSilverBronzeBasicNecklace.Prefab);
+            AddArmorNecklace(TorcSilverBronzeBasicNecklace.Prefab);
 
             // These three items are registered from the bundle with no crafting station or
             // required items added.
             var TorcBronzeBronzeTraderNecklace = new ItemManager.Item("tq_torq_necklaces_bundle", "TorcBronzeTrader");
-            NecklacesArr(TorcBronzeBronzeTraderNecklace.Prefab);
+            AddArmorNecklace(TorcBronzeBronzeTraderNecklace.Prefab);
 
             var TorcSilverBronzeTraderNecklace = new ItemManager.Item("tq_torq_necklaces_bundle", "TorcSilverTrader");
-            NecklacesArr(TorcSilverBronzeTraderNecklace.Prefab);
+            AddArmorNecklace(TorcSilverBronzeTraderNecklace.Prefab);
 
             var TorcGoldBronzeTraderNecklace = new ItemManager.Item("tq_torq_necklaces_bundle", "TorcGoldTrader");
-            NecklacesArr(TorcGoldBronzeTraderNecklace.Prefab);
+            AddArmorNecklace(TorcGoldBronzeTraderNecklace.Prefab);
 
             // Declare necklace clan skills
             var BronzeShadowSkill = new SkillManager.Skill("Shadow Clan", "teq_shadow_clan_icon.png");
@@ -362,7 +362,7 @@ namespace TorqueNecklaces
         /// The set is keyed by the item's shared name, so every instance of a prefab matches.
         /// Adding the same necklace twice has no effect because of the HashSet.
         /// </summary>
-        public static void NecklacesArr(GameObject necklace)
+        public static void AddArmorNecklace(GameObject necklace)
         {
             // Add the necklace to this hashset
             armorNecklaces.Add(necklace.GetComponent<ItemDrop>().m_itemData.m_shared.m_name);
@@ -484,7 +484,7 @@ namespace TorqueNecklaces
         }
 
         [HarmonyPatch(typeof(Character), nameof(Character.UpdateWalking))]
-        public class SneakSpeedBronze
+        public class IncreaseSneakSpeed
         {
             /// <summary>
             /// The field is looked up by name. If it is not found, no instruction matches and
@@ -496,7 +496,7 @@ namespace TorqueNecklaces
             /// CrouchSpeed must stay static, take a Character and return a float, because it
             /// replaces the field load in the IL.
             /// </summary>
-            private static MethodInfo method_SneakSpeed = AccessTools.Method(typeof(SneakSpeedBronze), nameof(SneakSpeedBronze.CrouchSpeed));
+            private static MethodInfo method_CrouchSpeed = AccessTools.Method(typeof(IncreaseSneakSpeed), nameof(IncreaseSneakSpeed.CrouchSpeed));
 
             [HarmonyTranspiler]
             public static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions) =>
@@ -510,7 +510,7 @@ namespace TorqueNecklaces
                         // Every read of the field in UpdateWalking is replaced, not only the first
                         // one.
                         instruction.opcode = OpCodes.Call;
-                        instruction.operand = method_SneakSpeed;
+                        instruction.operand = method_CrouchSpeed;
                     }
 
                     return instruction;
